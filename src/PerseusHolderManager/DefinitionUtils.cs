@@ -243,7 +243,7 @@ namespace Rendario.Applications.Perseus.HolderManager
          }
       }
 
-      public static Angle ReadAngle(XmlNode definitionNode, string xpath, string missingError, string valueError, bool optional, Angle defaultAngle)
+      public static Angle ReadAngle(XmlNode definitionNode, string xpath, string missingError, string valueError, bool optional, Angle defaultAngle = null)
       {
          var originalCulture = Thread.CurrentThread.CurrentCulture;
          Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
@@ -511,7 +511,7 @@ namespace Rendario.Applications.Perseus.HolderManager
          return new SalPosition(x.ToQuantity(), y.ToQuantity(), new Rendario.Common.Quantities.Length(0.0), r.ToQuantity(), new Rendario.Common.Quantities.Angle(0.0));
       }
 
-      public static System.Windows.Media.Matrix? ReadOffsetMatrix(XmlNode definitionNode, string xpath, string sourceDescription, bool required, string missingError, System.Windows.Media.Matrix? defaultValue)
+      public static System.Windows.Media.Matrix? ReadOffsetMatrix(XmlNode definitionNode, string xpath, string sourceDescription, bool required = false, string missingError = null, System.Windows.Media.Matrix? defaultValue = null)
       {
          var positionNode = definitionNode.SelectSingleNode(xpath);
          if (positionNode == null)

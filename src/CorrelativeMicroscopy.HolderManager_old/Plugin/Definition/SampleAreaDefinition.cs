@@ -139,7 +139,7 @@ namespace Rendario.Applications.Perseus.HolderManager
                     Y = this.Location.Y - this.Shape.Radius
                 };
             }
-            else if (ShapeType == ShapeTypeEnum.RectAngle)
+            else if (ShapeType == ShapeTypeEnum.Rectangle)
             {
                 return new PointLength()
                 {
