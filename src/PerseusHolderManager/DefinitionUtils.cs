@@ -542,7 +542,7 @@ namespace Rendario.Applications.Perseus.HolderManager
 
       public static System.Windows.Media.Matrix CreateMatrix(Rendario.Applications.Perseus.Base.Types.Length xOffset, Rendario.Applications.Perseus.Base.Types.Length yOffset, Rendario.Applications.Perseus.Base.Types.Angle rotation)
       {
-         var matrix = new System.Windows.Media.Matrix();
+         var matrix = System.Windows.Media.Matrix.Identity;
          matrix.Translate(xOffset.Meters, yOffset.Meters);
          matrix.Rotate(rotation.Degrees);
          return matrix;
@@ -550,7 +550,7 @@ namespace Rendario.Applications.Perseus.HolderManager
       
       public static System.Windows.Media.Matrix CreateMatrix(Position offset)
       {
-         var matrix = new System.Windows.Media.Matrix();
+         var matrix = System.Windows.Media.Matrix.Identity;
          matrix.Translate(offset.X.Value.Meters, offset.Y.Value.Meters);
          if (offset.R != null)
             matrix.Rotate(offset.R.Value.Degrees);
