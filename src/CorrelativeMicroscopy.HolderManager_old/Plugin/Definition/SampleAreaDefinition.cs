@@ -122,7 +122,7 @@ namespace Rendario.Applications.Perseus.HolderManager
         {
             if (CompatibilitySize != null)
             {
-                Shape = new ShapeSize(CompatibilitySize.Height, CompatibilitySize.Width, null);
+                Shape = new ShapeSize(CompatibilitySize.Width, CompatibilitySize.Height, null);
                 IsReferencePoint = false;
 
                 CompatibilitySize = null;
