@@ -65,10 +65,13 @@ namespace Rendario.Types
         }
     }
 
+    /// <summary>
+    /// A value in a unit.
+    /// </summary>
     [Serializable]
-    public class Length
+    public abstract class Quantity<TUnit> where TUnit : Unit
     {
-        public Length(double value, LinearUnit unit)
+        protected Quantity(double value, TUnit unit)
         {
             Value = value;
             Unit = unit;
@@ -76,11 +79,28 @@ namespace Rendario.Types
 
         public double Value { get; private set; }
 
-        public LinearUnit Unit { get; private set; }
+        public TUnit Unit { get; private set; }
+
+        /// <summary>
+        /// The value in metres or degrees.
+        /// </summary>
+        protected double InBaseUnits
+        {
+            get { return Value * Unit.Factor; }
+        }
+    }
+
+    [Serializable]
+    public class Length : Quantity<LinearUnit>
+    {
+        public Length(double value, LinearUnit unit)
+            : base(value, unit)
+        {
+        }
 
         public double Meters
         {
-            get { return Value * Unit.Factor; }
+            get { return InBaseUnits; }
         }
 
         public static void ParseForValueAndUnit(string text, out double value, out LinearUnit unit)
@@ -110,21 +130,16 @@ namespace Rendario.Types
     }
 
     [Serializable]
-    public class Angle
+    public class Angle : Quantity<AngleUnit>
     {
         public Angle(double value, AngleUnit unit)
+            : base(value, unit)
         {
-            Value = value;
-            Unit = unit;
         }
-
-        public double Value { get; private set; }
-
-        public AngleUnit Unit { get; private set; }
 
         public double Degrees
         {
-            get { return Value * Unit.Factor; }
+            get { return InBaseUnits; }
         }
 
         public static void ParseForValueAndUnit(string text, out double value, out AngleUnit unit)
