@@ -91,5 +91,40 @@ namespace PerseusHolderManager.Tests
             Assert.True(path.CloseFigure);
             Assert.Null(holder.VectorGraphicsEnhanced);
         }
+
+        private const string Fiducial = "Cannot read definition of fiducial 'Cross' [6f1c0000-0000-0000-0000-0000000000f1]. ";
+        private const string SampleArea = "Cannot read definition of sample area 'Grid' [6f1c0000-0000-0000-0000-0000000000a2]. ";
+        private const string ReferenceImage = "Cannot read definition of reference image [6f1c0000-0000-0000-0000-0000000000b";
+
+        [Theory]
+        [InlineData("<Threshold>0.75</Threshold>", "<Threshold>1.5</Threshold>",
+                    Fiducial + ReferenceImage + "1]. Invalid treshold definition. It must be a double value between 0.0 and 1.0.")]
+        [InlineData("<FilePath>la.png</FilePath>", "", Fiducial + ReferenceImage + "2]. Missing file path.")]
+        [InlineData("<Location><X>3</X>", "<Location><X>3 feet</X>", Fiducial + "Location X definition is invalid.")]
+        [InlineData("<PhysicalSize><Radius>1.5</Radius></PhysicalSize>", "", SampleArea + "Size of sample area shape not defined.")]
+        [InlineData("<Radius>1.5</Radius>", "<Width>1</Width><Radius>1.5</Radius>",
+                    SampleArea + "The ShapeSize format was not expected. HasHeight: False, HasWidth:True, HasRadius:True")]
+        [InlineData("<R>5</R></Circle>", "<R>5</R><START>10</START></Circle>", "Both start and sweep angles must be defined.")]
+        [InlineData("<START>90</START>", "", "Both start and sweep angles must be defined.")]
+        [InlineData("CloseFigure=\"false\"", "CloseFigure=\"no\"", "Incorrect CloseFigure value")]
+        [InlineData("<HolderOffset><X>1</X>", "<HolderOffset><X>one</X>", "Holder offset definition error")]
+        [InlineData("<m11>1</m11>", "", "Missing XT/SAL matrix element m11.")]
+        [InlineData("<TillLaOffset><X>1 mm</X>", "<TillLaOffset>", "Missing LA offset X.")]
+        [InlineData("<R>0.5 rad</R>", "<R>half</R>", "Invalid local offset angle value.")]
+        [InlineData("2024-05-06 07:08:09", "06.05.2024", "Incorrect format of timestamp. Use yyyy-MM-dd HH:mm:ss.")]
+        [InlineData("<TimeStamp>2024-05-06 07:08:09</TimeStamp>", "", "Timestamp not defined.")]
+        [InlineData("<DefinitionVersion>1.2</DefinitionVersion>", "<DefinitionVersion>one</DefinitionVersion>",
+                    "Incorrect specification of the definition version")]
+        [InlineData("<UserDefined>true</UserDefined>", "<UserDefined>yes</UserDefined>", "Invalid value of UserDefined property.")]
+        [InlineData("Value=\"true\"", "Value=\"\"", "Invalid acqusition parameter 'UseAutoFocus' specification.")]
+        public void ABadOrMissingFieldNamesWhereItIs(string field, string replacement, string message)
+        {
+            Assert.Contains(field, FullHolder);
+
+            var exception = Assert.Throws<Exception>(() => Read(FullHolder.Replace(field, replacement)));
+
+            Assert.Equal("Cannot read definition of holder 'Full holder' [6f1c0000-0000-0000-0000-000000000001]. Error:\r\n" + message,
+                         exception.Message);
+        }
     }
 }

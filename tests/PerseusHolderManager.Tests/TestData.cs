@@ -85,5 +85,13 @@ namespace PerseusHolderManager.Tests
         {
             Assert.Equal(expected, actual, 9);
         }
+
+        public static void AssertMatrix(System.Windows.Media.Matrix expected, System.Windows.Media.Matrix actual)
+        {
+            var expectedValues = new[] { expected.M11, expected.M12, expected.M21, expected.M22, expected.OffsetX, expected.OffsetY };
+            var actualValues = new[] { actual.M11, actual.M12, actual.M21, actual.M22, actual.OffsetX, actual.OffsetY };
+            for (var i = 0; i < expectedValues.Length; i++)
+                Near(expectedValues[i], actualValues[i]);
+        }
     }
 }
