@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Windows;
 using System.Windows.Media;
 using Maps.Common.Extensions;
 using Maps.Plugins.Interfaces;
@@ -68,13 +67,9 @@ namespace PerseusHolderManager.Tests
             var holder = Read(FullHolder);
             var offset = new Position(Length.FromMeters(0.001), Length.FromMeters(0.002), default(Length), Angle.FromDegrees(90), null, null);
 
-            // (1 mm, 0) moved by (1 mm, 2 mm) is (2 mm, 2 mm), turned by 90 degrees it is (-2 mm, 2 mm)
-            foreach (var matrix in new[] { holder.HolderOffsetMatrix, (Matrix)holder.TillLaOffsetMatrix, DefinitionUtils.CreateMatrix(offset) })
-            {
-                var point = matrix.Transform(new Point(0.001, 0));
-                Near(-0.002, point.X);
-                Near(0.002, point.Y);
-            }
+            AssertTranslatesThenRotates(holder.HolderOffsetMatrix);
+            AssertTranslatesThenRotates((Matrix)holder.TillLaOffsetMatrix);
+            AssertTranslatesThenRotates(DefinitionUtils.CreateMatrix(offset));
 
             var unturned = DefinitionUtils.CreateMatrix(new Position(Length.FromMeters(0.001), Length.FromMeters(0.002), default(Length), null, null, null));
             AssertMatrix(new Matrix(1, 0, 0, 1, 0.001, 0.002), unturned);

@@ -101,13 +101,8 @@ namespace PerseusHolderManager.Tests
 
             var copy = Load(document);
 
-            // (1 mm, 0) moved by (1 mm, 2 mm) and turned by 90 degrees is (-2 mm, 2 mm)
-            foreach (var matrix in new[] { (Matrix)copy.XtSalOffsetMatrix, (Matrix)copy.TillLaOffsetMatrix })
-            {
-                var point = matrix.Transform(new Point(0.001, 0));
-                Near(-0.002, point.X);
-                Near(0.002, point.Y);
-            }
+            AssertTranslatesThenRotates((Matrix)copy.XtSalOffsetMatrix);
+            AssertTranslatesThenRotates((Matrix)copy.TillLaOffsetMatrix);
             Near(0, copy.HolderOffset.Value.X.Value);
             Assert.True(copy.HolderOffsetMatrix.IsIdentity);
             var upgraded = copy.SampleAreaDefinitons[0];

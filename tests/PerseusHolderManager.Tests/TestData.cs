@@ -86,6 +86,16 @@ namespace PerseusHolderManager.Tests
             Assert.Equal(expected, actual, 9);
         }
 
+        /// <summary>
+        /// (1 mm, 0) moved by (1 mm, 2 mm) is (2 mm, 2 mm); turned by 90 degrees it is (-2 mm, 2 mm).
+        /// </summary>
+        public static void AssertTranslatesThenRotates(System.Windows.Media.Matrix matrix)
+        {
+            var point = matrix.Transform(new System.Windows.Point(0.001, 0));
+            Near(-0.002, point.X);
+            Near(0.002, point.Y);
+        }
+
         public static void AssertMatrix(System.Windows.Media.Matrix expected, System.Windows.Media.Matrix actual)
         {
             var expectedValues = new[] { expected.M11, expected.M12, expected.M21, expected.M22, expected.OffsetX, expected.OffsetY };
