@@ -27,10 +27,10 @@ namespace PerseusHolderManager.Tests
     {
         private const string ContractNamespace = "http://schemas.datacontract.org/2004/07/Rendario.Applications.Perseus.HolderManager";
 
-        private static XmlDocument Store(HolderDefinition holder)
+        private static XmlDocument Store(object value, DataContractSerializer serializer)
         {
             var stream = new MemoryStream();
-            new DataContractSerializer(typeof(HolderDefinition)).WriteObject(stream, holder);
+            serializer.WriteObject(stream, value);
             var document = new XmlDocument();
             document.LoadXml(System.Text.Encoding.UTF8.GetString(stream.ToArray()));
             return document;
@@ -52,7 +52,7 @@ namespace PerseusHolderManager.Tests
         {
             var holder = Read(FullHolder);
 
-            var copy = Load(Store(holder));
+            var copy = Load(Store(holder, new DataContractSerializer(typeof(HolderDefinition))));
 
             Assert.Equal(new object[] { HolderGuid, "Full holder", holder.TimeStamp, holder.DefinitionVersion, "Acme", true },
                          new object[] { copy.Guid, copy.Name, copy.TimeStamp, copy.DefinitionVersion, copy.Manufacturer, copy.UserDefined });
@@ -84,17 +84,14 @@ namespace PerseusHolderManager.Tests
             SetPrivate(oldArea, "Shape", null);
             SetPrivate(oldArea, "CompatibilitySize", new SizeLength(new Rendario.Types.Length(6, LinearUnit.Millimeters), new Rendario.Types.Length(1, LinearUnit.Millimeters)));
             SetPrivate(holder.SampleAreaDefinitons[1], "Shape", null);
-            var document = Store(holder);
+            var document = Store(holder, new DataContractSerializer(typeof(HolderDefinition)));
             var namespaces = new XmlNamespaceManager(document.NameTable);
             namespaces.AddNamespace("h", ContractNamespace);
+            var position = new SalPosition(new Rendario.Common.Quantities.Length(0.001), new Rendario.Common.Quantities.Length(0.002), default(Rendario.Common.Quantities.Length),
+                                           new Rendario.Common.Quantities.Angle(Math.PI / 2), default(Rendario.Common.Quantities.Angle));
             foreach (var name in new[] { "XtSalOffset", "TillLaOffset" })
             {
-                var position = new SalPosition(new Rendario.Common.Quantities.Length(0.001), new Rendario.Common.Quantities.Length(0.002), default(Rendario.Common.Quantities.Length),
-                                               new Rendario.Common.Quantities.Angle(Math.PI / 2), default(Rendario.Common.Quantities.Angle));
-                var stream = new MemoryStream();
-                new DataContractSerializer(typeof(SalPosition), name, ContractNamespace).WriteObject(stream, position);
-                var stored = new XmlDocument();
-                stored.LoadXml(System.Text.Encoding.UTF8.GetString(stream.ToArray()));
+                var stored = Store(position, new DataContractSerializer(typeof(SalPosition), name, ContractNamespace));
                 var old = document.DocumentElement.SelectSingleNode("h:" + name, namespaces);
                 old.ParentNode.ReplaceChild(document.ImportNode(stored.DocumentElement, true), old);
             }
