@@ -109,6 +109,11 @@ namespace PerseusHolderManager.Tests
             Near(0.005, upgraded.GetCenter().X.Meters);
             Near(0.0075, upgraded.GetCenter().Y.Meters);
             Assert.Same(manager.GetHolderTypeByGuid(HolderGuid).SampleAreaDefinitons[1], copy.SampleAreaDefinitons[1]);
+
+            File.Delete(At("definitions/full.xml"));
+            Start();
+            Assert.Equal("The project contains incompatible holder definition which cannot be reloaded from local holder definitions.",
+                         Record.Exception(() => Load(document)).GetBaseException().Message);
         }
 
         [Serializable]

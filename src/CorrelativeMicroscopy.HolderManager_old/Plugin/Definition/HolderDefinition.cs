@@ -663,7 +663,7 @@ namespace Rendario.Applications.Perseus.HolderManager
                     if (sampleArea.Shape == null)
                     {
                         HolderDefinition tmpHolderDefinition = MapsServices.GetService<IHolderManagerService>().GetHolderManager().GetHolderTypeByGuid(Guid);
-                        if (tmpHolderDefinition == null)
+                        if (tmpHolderDefinition == null || tmpHolderDefinition.IsEmpty)
                         {
                             //This would require project update to fix issues. 
                             throw new Exception("The project contains incompatible holder definition which cannot be reloaded from local holder definitions.");
