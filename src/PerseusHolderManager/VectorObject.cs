@@ -60,6 +60,7 @@ namespace Rendario.Applications.Perseus.HolderManager
         public void AddPoint(PointLength point)
         {
             points.Add(point);
+            BoundsRectangle = null;
         }
 
         public List<PointLength> Points 

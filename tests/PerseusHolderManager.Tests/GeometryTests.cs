@@ -37,6 +37,21 @@ namespace PerseusHolderManager.Tests
             AssertBounds(-5, 5, -17, -13, graphics[2].GetBounds());
             AssertBounds(-30, -25, 0, 12, graphics[3].GetBounds());
             AssertBounds(-1, 1, 19, 21, graphics[4].GetBounds());
+            var path = new VectorPath();
+            path.Add(graphics[1]);
+            AssertBounds(20, 30, -5, 5, path.GetBounds());
+            path.Add(graphics[2]);
+            AssertBounds(-5, 30, -17, 5, path.GetBounds());
+            var line = new PolyLine();
+            var curve = new Curve();
+            line.AddPoint(new PointLength(0, 0, LinearUnit.Millimeters));
+            curve.AddPoint(new PointLength(0, 0, LinearUnit.Millimeters));
+            line.GetBounds();
+            curve.GetBounds();
+            line.AddPoint(new PointLength(1, 2, LinearUnit.Millimeters));
+            curve.AddPoint(new PointLength(-1, -2, LinearUnit.Millimeters));
+            AssertBounds(0, 1, 0, 2, line.GetBounds());
+            AssertBounds(-1, 0, -2, 0, curve.GetBounds());
             var enhanced = Read(Holder(Guid.NewGuid(), "Enhanced",
                 "<ViewerReferenceVectorGraphic><Circle><X>0</X><Y>0</Y><R>50</R></Circle></ViewerReferenceVectorGraphic>"
                 + "<ViewerVectorGraphic><Circle><X>1</X><Y>2</Y><R>3</R></Circle></ViewerVectorGraphic>"));

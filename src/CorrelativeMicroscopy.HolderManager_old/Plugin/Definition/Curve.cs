@@ -30,6 +30,7 @@ namespace Rendario.Applications.Perseus.HolderManager
         public void AddPoint(PointLength point)
         {
             this.points.Add(point);
+            this.bounds = null;
         }
 
         public List<PointLength> Points

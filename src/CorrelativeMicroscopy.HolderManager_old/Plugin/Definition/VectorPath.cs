@@ -31,6 +31,7 @@ namespace Rendario.Applications.Perseus.HolderManager
         public void Add(VectorObject vectorObject)
         {
             this.vectorObjects.Add(vectorObject);
+            this.bounds = null;
         }
 
         public void Add(List<VectorObject> vectorRange)
@@ -39,6 +40,7 @@ namespace Rendario.Applications.Perseus.HolderManager
             {
                 this.vectorObjects.Add(vo);
             }
+            this.bounds = null;
         }
 
         public override FovRectangle GetBounds()
