@@ -49,6 +49,19 @@ namespace Rendario.Applications.Perseus.HolderManager
          elementNode.InnerText = text;
          definitionNode.AppendChild(elementNode);
       }
+
+      internal static void SaveLength(Length length, string nodeName, XmlDocument document, XmlNode definitionNode)
+      {
+         SaveText((length.ToBaseType().Meters * 1000.0).ToString(CultureInfo.InvariantCulture), nodeName, document, definitionNode);
+      }
+
+      internal static void SavePoint(PointLength point, string nodeName, XmlDocument document, XmlNode definitionNode)
+      {
+         var elementNode = document.CreateElement(nodeName);
+         SaveLength(point.X, "X", document, elementNode);
+         SaveLength(point.Y, "Y", document, elementNode);
+         definitionNode.AppendChild(elementNode);
+      }
       
       internal static void SavePosition(System.Windows.Media.Matrix offsetMatrix, string nodeName, XmlDocument document, XmlNode definitionNode)
       {

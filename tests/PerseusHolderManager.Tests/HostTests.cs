@@ -129,6 +129,13 @@ namespace PerseusHolderManager.Tests
             var fiducial = loaded.FiducialDefinitions.Single();
             Assert.Equal(new object[] { FiducialGuid, "Cross", "false" },
                          new object[] { fiducial.Guid, fiducial.Name, fiducial.XTSalAcquisitionParameters.Parameters["PromptForUser"] });
+            Assert.Equal(new[] { 3.0, 4.0, 0.5, 0.25, 0.1, -0.2, 0.002 },
+                         new[] { fiducial.Location.X, fiducial.Location.Y, fiducial.Size.Width, fiducial.Size.Height, fiducial.UserOffset.X,
+                                 fiducial.UserOffset.Y, fiducial.XtSalReferenceImage.PixelSizeWidth }.Select(length => Math.Round(length.Meters * 1000, 6)));
+            var images = new[] { fiducial.XtSalReferenceImage, fiducial.TillLaReferenceImage, fiducial.GenericReferenceImage, fiducial.GuidanceReferenceImage };
+            Assert.Equal(new[] { "xt.png", "la.png", "generic.png", "guidance.png" }, images.Select(image => image.FilePath));
+            Assert.Equal(new object[] { new Guid("6f1c0000-0000-0000-0000-0000000000b1"), 0.75, 45.0, null },
+                         new object[] { images[0].Guid, images[0].Threshold, images[0].Rotation.Degrees, images[1].Threshold });
 
             Write("file", "");
             Assert.Throws<HolderDefinitionException>(() => manager.SaveDefinition(holder, At("file/Calibration_Full holder.xml")));

@@ -143,6 +143,18 @@ namespace Rendario.Applications.Perseus.HolderManager
 			DefinitionUtils.SaveGuid( Guid, document, nodeFiducialElement );
 			DefinitionUtils.SaveName( Name, document, nodeFiducialElement );
 
+			if( Location != null )
+				DefinitionUtils.SavePoint( Location, "Location", document, nodeFiducialElement );
+			if( Size != null )
+			{
+				XmlElement nodeSizeElement = document.CreateElement( "PhysicalSize" );
+				DefinitionUtils.SaveLength( Size.Width, "Width", document, nodeSizeElement );
+				DefinitionUtils.SaveLength( Size.Height, "Height", document, nodeSizeElement );
+				nodeFiducialElement.AppendChild( nodeSizeElement );
+			}
+			if( UserOffset != null )
+				DefinitionUtils.SavePoint( UserOffset, "UserOffset", document, nodeFiducialElement );
+
 			if( XTSalAcquisitionParameters != null || TillLaAcquisitionParameters != null )
 			{
 				XmlElement nodeParametersElement = document.CreateElement( "AcquisitionParameters" );
@@ -153,6 +165,15 @@ namespace Rendario.Applications.Perseus.HolderManager
 
 				nodeFiducialElement.AppendChild( nodeParametersElement );
 			}
+
+			if( XtSalReferenceImage != null )
+				XtSalReferenceImage.Save( document, nodeFiducialElement, "XTSalReferenceImage" );
+			if( TillLaReferenceImage != null )
+				TillLaReferenceImage.Save( document, nodeFiducialElement, "TillLaReferenceImage" );
+			if( GenericReferenceImage != null )
+				GenericReferenceImage.Save( document, nodeFiducialElement, "GenericReferenceImage" );
+			if( GuidanceReferenceImage != null )
+				GuidanceReferenceImage.Save( document, nodeFiducialElement, "GuidanceReferenceImage" );
 
 			definitionNode.AppendChild( nodeFiducialElement );
 		}

@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Xml;
 using System.Text;
 using System.Runtime.Serialization;
 
+using Maps.Common.Extensions;
 using Rendario.Types;
 
 
@@ -77,5 +79,19 @@ namespace Rendario.Applications.Perseus.HolderManager
          }
       }
       #endregion
+
+      public void Save( XmlDocument document, XmlNode definitionNode, string imageNodeName )
+      {
+         XmlElement nodeImageElement = document.CreateElement( imageNodeName );
+
+         DefinitionUtils.SaveGuid( Guid, document, nodeImageElement );
+         DefinitionUtils.SaveLength( PixelSizeWidth, "PixelSizeWidth", document, nodeImageElement );
+         DefinitionUtils.SaveText( FilePath, "FilePath", document, nodeImageElement );
+         if( Threshold != null )
+            DefinitionUtils.SaveText( Threshold.Value.ToString( CultureInfo.InvariantCulture ), "Threshold", document, nodeImageElement );
+         DefinitionUtils.SaveText( Rotation.ToBaseType().Degrees.ToString( CultureInfo.InvariantCulture ), "Rotation", document, nodeImageElement );
+
+         definitionNode.AppendChild( nodeImageElement );
+      }
    }
 }
