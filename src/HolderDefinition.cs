@@ -285,12 +285,12 @@ namespace Rendario.Applications.Perseus.HolderManager
                     throw new Exception("Timestamp not defined.");
                 }
 
-                this.DefinitionVersion = DefinitionUtils.ReadVersion(//print-ignore
-                    definitionNode, //print-ignore
-                    "DefinitionVersion", //print-ignore
-                    "Definition version missing.", //print-ignore
-                    "Incorrect specification of the definition version", //print-ignore
-                    false);//print-ignore
+                this.DefinitionVersion = DefinitionUtils.ReadVersion(
+                    definitionNode,
+                    "DefinitionVersion",
+                    "Definition version missing.",
+                    "Incorrect specification of the definition version",
+                    false);
 
                 XmlNode versionNumberNode = definitionNode.SelectSingleNode("VersionNumber");
                 if (versionNumberNode != null)

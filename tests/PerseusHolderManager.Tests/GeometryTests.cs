@@ -15,7 +15,7 @@ using Position = Rendario.Applications.Perseus.Base.Types.Position;
 namespace PerseusHolderManager.Tests
 {
     /// <summary>
-    /// Jobs 4 and 5: holder geometry and the fiducials of a holder.
+    /// Holder geometry and the fiducials of a holder.
     /// </summary>
     public class GeometryTests
     {

@@ -10,7 +10,7 @@ using static PerseusHolderManager.Tests.TestData;
 namespace PerseusHolderManager.Tests
 {
     /// <summary>
-    /// Jobs 1, 2 and 6 to 9: what the started holder manager serves.
+    /// What the started holder manager serves.
     /// </summary>
     public class HostTests : HostTest
     {

@@ -8,7 +8,7 @@ using static PerseusHolderManager.Tests.TestData;
 namespace PerseusHolderManager.Tests
 {
     /// <summary>
-    /// Job 3: reading a holder definition.
+    /// Reading a holder definition.
     /// </summary>
     public class ReadingTests
     {

@@ -21,7 +21,7 @@ using SalPosition = Rendario.Applications.SAL.Position;
 namespace PerseusHolderManager.Tests
 {
     /// <summary>
-    /// Jobs 10 and 11: a holder definition stored in a project, and the local copies of a plug-in's definitions.
+    /// A holder definition stored in a project, and the local copies of a plug-in's definitions.
     /// </summary>
     public class SerializationTests : HostTest
     {
