@@ -419,7 +419,6 @@ namespace Rendario.Applications.Perseus.HolderManager
                   }
 
                   pline.FillColor = ReadFillColorAttribute(element);
-                  pline.FillColor = ReadFillColorAttribute(element);
                   pline.CloseFigure = ReadCloseFigureAttribute(element).GetValueOrDefault();
 
                   objects.Add(pline);

@@ -253,8 +253,7 @@ namespace Rendario.Applications.Perseus.HolderManager
                 List<SampleAreaDefinition> tmpSampleAreaDefinitions = new List<SampleAreaDefinition>();
                 foreach (XmlNode sampleAreaNode in definitionNode.SelectNodes("SampleAreaDefinitions/SampleArea"))
                 {
-                    SampleAreaDefinition sad = new SampleAreaDefinition(sampleAreaNode);
-                    tmpSampleAreaDefinitions.Add(sad);
+                    tmpSampleAreaDefinitions.Add(new SampleAreaDefinition(sampleAreaNode));
                 }
                 SampleAreaDefinitons = tmpSampleAreaDefinitions;
 
@@ -263,8 +262,7 @@ namespace Rendario.Applications.Perseus.HolderManager
                 List<FiducialDefinition> tmpFiducialDefinitions = new List<FiducialDefinition>();
                 foreach (XmlNode fiducialNode in definitionNode.SelectNodes("FiducialDefinitions/Fiducial"))
                 {
-                    FiducialDefinition fd1 = new FiducialDefinition(fiducialNode, optional);
-                    tmpFiducialDefinitions.Add(fd1);
+                    tmpFiducialDefinitions.Add(new FiducialDefinition(fiducialNode, optional));
                 }
                 FiducialDefinitions = tmpFiducialDefinitions;
                 // Backward compatibility. Timestamp was not mandatory in old holder definitions
@@ -328,10 +326,8 @@ namespace Rendario.Applications.Perseus.HolderManager
 
                 this.HolderOffset = DefinitionUtils.ReadPosition(positionOffsetNode, "Holder offset definition error", false, new Position(new Length(0.0), new Length(0.0), new Length(0.0), new Angle(0.0), new Angle(0.0)));
 
-                var offsetX = HolderOffset.Value.X.ToBaseType();
-                var offsetY = HolderOffset.Value.Y.ToBaseType();
-                HolderOffsetMatrix = DefinitionUtils.CreateMatrix(offsetX,
-                                          offsetY,
+                HolderOffsetMatrix = DefinitionUtils.CreateMatrix(HolderOffset.Value.X.ToBaseType(),
+                                          HolderOffset.Value.Y.ToBaseType(),
                                           HolderOffset.Value.R.ToBaseType());
 
                 TillLaOffsetMatrix = DefinitionUtils.ReadOffsetMatrix(definitionNode, "TillLaOffset", "LA", false);

@@ -164,8 +164,7 @@ namespace Rendario.Applications.Perseus.HolderManager
          {
             if( File.Exists( calibrationFilePath ) )
             {
-               KeyValuePair<Guid, HolderDefinition> kvp = LoadCalibrationHolderDefinition( calibrationFilePath );
-               return kvp.Value;
+               return LoadCalibrationHolderDefinition( calibrationFilePath ).Value;
             }
          }
          catch( Exception exception )

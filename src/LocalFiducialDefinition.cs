@@ -17,7 +17,7 @@ namespace Rendario.Applications.Perseus.HolderManager
          FiducialGuid = definition.FiducialGuid;
          FiducialParameters = definition.FiducialParameters;
          PromptForUser = definition.PromptForUser;
-         GuidanceImage = definition.GuidanceImage == null ? (LocalFiducialGuidanceImageDefinition) null : new LocalFiducialGuidanceImageDefinition( definition.GuidanceImage );
+         GuidanceImage = definition.GuidanceImage == null ? null : new LocalFiducialGuidanceImageDefinition( definition.GuidanceImage );
          ReferenceImage = new LocalFiducialReferenceImageDefinition( definition.ReferenceImage );
          RequiredStageAngle = definition.RequiredStageAngle;
       }
