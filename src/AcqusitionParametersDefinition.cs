@@ -33,13 +33,13 @@ namespace Rendario.Applications.Perseus.HolderManager
 
       public AcqusitionParametersDefinition( XmlNode definitionNode )
 		{
-			XmlNodeList xmlnodelist = definitionNode.ChildNodes;
-         Parameters = new Dictionary<string, object>( xmlnodelist.Count );
+			XmlNodeList parameterNodes = definitionNode.ChildNodes;
+         Parameters = new Dictionary<string, object>( parameterNodes.Count );
 
-			foreach( XmlElement xmlelement in xmlnodelist )
+			foreach( XmlElement parameterElement in parameterNodes )
 			{
-				string name = xmlelement.GetAttribute( "Name" );
-				string value = xmlelement.GetAttribute( "Value" );
+				string name = parameterElement.GetAttribute( "Name" );
+				string value = parameterElement.GetAttribute( "Value" );
 
 				if( string.IsNullOrEmpty( name ) || string.IsNullOrEmpty( value ) )
 					throw (new Exception( "Invalid acqusition parameter " + ( string.IsNullOrEmpty( name ) ? "" : "'" + name + "' " ) + "specification." ));
@@ -53,14 +53,14 @@ namespace Rendario.Applications.Perseus.HolderManager
       public void Save( XmlDocument document, XmlNode definitionNode, string parameterNodeName )
 		{
 			XmlElement nodeDefinitionElement = document.CreateElement( parameterNodeName );
-			foreach( KeyValuePair<string, object> Attribute in Parameters )
+			foreach( KeyValuePair<string, object> parameter in Parameters )
 			{
-				XmlElement nodeAttributeElement = document.CreateElement( ParameterNodeName );
+				XmlElement nodeParameterElement = document.CreateElement( ParameterNodeName );
 
-				nodeAttributeElement.SetAttribute( "Name", Attribute.Key );
-				nodeAttributeElement.SetAttribute( "Value", Attribute.Value.ToString() );
+				nodeParameterElement.SetAttribute( "Name", parameter.Key );
+				nodeParameterElement.SetAttribute( "Value", parameter.Value.ToString() );
 
-				nodeDefinitionElement.AppendChild( nodeAttributeElement );
+				nodeDefinitionElement.AppendChild( nodeParameterElement );
 			}
 
 			definitionNode.AppendChild( nodeDefinitionElement );

@@ -63,7 +63,7 @@ namespace Rendario.Applications.Perseus.HolderManager
          definitionNode.AppendChild(elementNode);
       }
       
-      internal static void SavePosition(System.Windows.Media.Matrix offsetMatrix, string nodeName, XmlDocument document, XmlNode definitionNode)
+      internal static void SaveOffsetMatrix(System.Windows.Media.Matrix offsetMatrix, string nodeName, XmlDocument document, XmlNode definitionNode)
       {
          var originalCulture = Thread.CurrentThread.CurrentCulture;
          Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
@@ -293,8 +293,8 @@ namespace Rendario.Applications.Perseus.HolderManager
 
       public static double? ReadDouble(XmlNode definitionNode, string xpath, string missingError, string valueError, double? defaultValue)
       {
-         var value = definitionNode.SelectSingleNode(xpath);
-         if (value == null)
+         var node = definitionNode.SelectSingleNode(xpath);
+         if (node == null)
          {
             if (defaultValue != null)
                return defaultValue.Value;
@@ -302,7 +302,7 @@ namespace Rendario.Applications.Perseus.HolderManager
             throw new Exception(missingError);
          }
 
-         return ReadDouble(value, valueError);
+         return ReadDouble(node, valueError);
       }
 
       public static double? ReadDouble(XmlNode doubleNode, string valueError)
@@ -331,8 +331,8 @@ namespace Rendario.Applications.Perseus.HolderManager
 
       public static int? ReadInt(XmlNode definitionNode, string xpath, string missingError, string valueError, int? defaultValue)
       {
-         var value = definitionNode.SelectSingleNode(xpath);
-         if (value == null)
+         var node = definitionNode.SelectSingleNode(xpath);
+         if (node == null)
          {
             if (defaultValue != null)
                return defaultValue.Value;
@@ -340,7 +340,7 @@ namespace Rendario.Applications.Perseus.HolderManager
             throw new Exception(missingError);
          }
 
-         return ReadInt(value, valueError);
+         return ReadInt(node, valueError);
       }
 
       public static int? ReadInt(XmlNode intNode, string valueError)

@@ -610,15 +610,15 @@ namespace Rendario.Applications.Perseus.HolderManager
 
             if (LocalOffsetMatrix != null)
             {
-                DefinitionUtils.SavePosition((Matrix)LocalOffsetMatrix, "LocalOffsetMatrix", document, definitionNode);
+                DefinitionUtils.SaveOffsetMatrix((Matrix)LocalOffsetMatrix, "LocalOffsetMatrix", document, definitionNode);
             }
             if (XtSalOffsetMatrix != null)
             {
-                DefinitionUtils.SavePosition((Matrix)XtSalOffsetMatrix, "XtSalOffset", document, definitionNode);
+                DefinitionUtils.SaveOffsetMatrix((Matrix)XtSalOffsetMatrix, "XtSalOffset", document, definitionNode);
             }
             if (TillLaOffsetMatrix != null)
             {
-                DefinitionUtils.SavePosition((Matrix)TillLaOffsetMatrix, "TillLaOffset", document, definitionNode);
+                DefinitionUtils.SaveOffsetMatrix((Matrix)TillLaOffsetMatrix, "TillLaOffset", document, definitionNode);
             }
             if (this.XTSalAcquisitionParameters != null || this.TillLaAcquisitionParameters != null)
             {
@@ -658,22 +658,22 @@ namespace Rendario.Applications.Perseus.HolderManager
 
                     if (sampleArea.Shape == null)
                     {
-                        HolderDefinition tmpHolderDefinition = MapsServices.GetService<IHolderManagerService>().GetHolderManager().GetHolderTypeByGuid(Guid);
-                        if (tmpHolderDefinition == null || tmpHolderDefinition.IsEmpty)
+                        HolderDefinition currentHolderDefinition = MapsServices.GetService<IHolderManagerService>().GetHolderManager().GetHolderTypeByGuid(Guid);
+                        if (currentHolderDefinition == null || currentHolderDefinition.IsEmpty)
                         {
                             //This would require project update to fix issues. 
                             throw new Exception("The project contains incompatible holder definition which cannot be reloaded from local holder definitions.");
                         }
-                        SampleAreaDefinition tmpSad = tmpHolderDefinition.SampleAreaDefinitons.FirstOrDefault(
+                        SampleAreaDefinition currentSampleArea = currentHolderDefinition.SampleAreaDefinitons.FirstOrDefault(
                             sampleAreaDefinition => sampleAreaDefinition.Guid == sampleArea.Guid);
 
-                        if (tmpSad == null)
+                        if (currentSampleArea == null)
                         {
                             //This would require project update to fix issues.
                             throw new Exception("The project contains incompatible data in its stored holder definition which cannot be realoaded from local definitions.");
                         }
 
-                        SampleAreaDefinitons[i] = tmpSad;
+                        SampleAreaDefinitons[i] = currentSampleArea;
                     }
                 }
             }

@@ -32,23 +32,23 @@ namespace Rendario.Applications.Perseus.HolderManager
       private Dictionary<Guid, HolderDefinition> availableHolders;
       private Dictionary<Guid, HolderDefinition> localCalibrations;
 
-      public HolderManager( IServiceLocator serviceFactory, string appDataPath, IEnumerable<string> legacyAppDataPaths )
+      public HolderManager( IServiceLocator serviceLocator, string appDataPath, IEnumerable<string> legacyAppDataPaths )
       {
-         holderDefinitionManager = serviceFactory.GetService<IHolderDefinitonManager>();
+         holderDefinitionManager = serviceLocator.GetService<IHolderDefinitonManager>();
 
          this.appDataFolderPath = appDataPath;
 
          MigrateCalibrationsIfNeeded( legacyAppDataPaths );
 
-         string calibPath = Path.Combine( DetermineCalibrationFolderPath(), "Calibration_3mm Grid Holder.xml" );
-         string calibPathO = Path.Combine( DetermineCalibrationFolderPath(), "Calibration_Mono Coverslip Carrier.xml" );
-         string calibPathS = Path.Combine( DetermineCalibrationFolderPath(), "Calibration_Slide-carrier.xml" );
-         if( File.Exists( calibPath ) )
-            File.Delete( calibPath );
-         if( File.Exists( calibPathO ) )
-            File.Delete( calibPathO );
-         if( File.Exists( calibPathS ) )
-            File.Delete( calibPathS );
+         string gridHolderCalibrationPath = Path.Combine( DetermineCalibrationFolderPath(), "Calibration_3mm Grid Holder.xml" );
+         string coverslipCarrierCalibrationPath = Path.Combine( DetermineCalibrationFolderPath(), "Calibration_Mono Coverslip Carrier.xml" );
+         string slideCarrierCalibrationPath = Path.Combine( DetermineCalibrationFolderPath(), "Calibration_Slide-carrier.xml" );
+         if( File.Exists( gridHolderCalibrationPath ) )
+            File.Delete( gridHolderCalibrationPath );
+         if( File.Exists( coverslipCarrierCalibrationPath ) )
+            File.Delete( coverslipCarrierCalibrationPath );
+         if( File.Exists( slideCarrierCalibrationPath ) )
+            File.Delete( slideCarrierCalibrationPath );
 
          availableHolders = ReadAvailableHolderDefinitions();
          localCalibrations = ReadLocalCalibrations();
@@ -201,10 +201,10 @@ namespace Rendario.Applications.Perseus.HolderManager
          if( Directory.Exists( projectHolderPath ) )
          {
             var projDirInfo = new DirectoryInfo( projectHolderPath );
-            FileInfo[] defFile = projDirInfo.GetFiles( "*.xml" );
-            if( defFile.Length > 0 )
+            FileInfo[] definitionFiles = projDirInfo.GetFiles( "*.xml" );
+            if( definitionFiles.Length > 0 )
             {
-               return LoadHolderDefinition( defFile[0].FullName );
+               return LoadHolderDefinition( definitionFiles[0].FullName );
             }
          }
          return( null );
@@ -256,9 +256,9 @@ namespace Rendario.Applications.Perseus.HolderManager
 
          try
          {
-            foreach( string definitonFile in holderDefinitionFiles )
+            foreach( string definitionFile in holderDefinitionFiles )
             {
-               HolderDefinition holderDefinition = ReadHolderDefinition( definitonFile );
+               HolderDefinition holderDefinition = ReadHolderDefinition( definitionFile );
                if( holderDefinitions.ContainsKey( holderDefinition.Guid ) )
                   throw new HolderDefinitionException( "Holder with GUID " + holderDefinition.Guid.ToString() + " found multiple times." );
 
@@ -278,9 +278,9 @@ namespace Rendario.Applications.Perseus.HolderManager
          XmlDocument document = new XmlDocument();
          document.Load( definitionFilePath );
 
-         XmlNode xmlnode = document.SelectSingleNode( "HolderDefinition" );
-         if( xmlnode != null )
-            return (new HolderDefinition( definitionFilePath, xmlnode, false ));
+         XmlNode definitionNode = document.SelectSingleNode( "HolderDefinition" );
+         if( definitionNode != null )
+            return (new HolderDefinition( definitionFilePath, definitionNode, false ));
          else
             throw new HolderDefinitionException( "Cannot read holder definition file '" + definitionFilePath + "', missing HolderDefinition node." );
       }

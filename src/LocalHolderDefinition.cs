@@ -12,8 +12,8 @@ namespace Rendario.Applications.Perseus.HolderManager
    [Serializable]
    public class LocalHolderDefinition : IHolderDefinition
    {
-      public LocalHolderDefinition( IHolderDefinition definitions )
-         : this( definitions, true )
+      public LocalHolderDefinition( IHolderDefinition definition )
+         : this( definition, true )
       { }
 
       public LocalHolderDefinition( IHolderDefinition definition, bool initializeFiducials )
