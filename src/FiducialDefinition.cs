@@ -157,7 +157,7 @@ namespace Rendario.Applications.Perseus.HolderManager
 
 			if( XTSalAcquisitionParameters != null || TillLaAcquisitionParameters != null )
 			{
-				XmlElement nodeParametersElement = document.CreateElement( "AcquisitionParameters" );
+				XmlElement nodeParametersElement = document.CreateElement( DefinitionUtils.AcquisitionParametersNodeName );
 				if( XTSalAcquisitionParameters != null )
                XTSalAcquisitionParameters.Save( document, nodeParametersElement, "XTSal" );
 				if( TillLaAcquisitionParameters != null )

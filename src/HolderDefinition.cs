@@ -322,7 +322,7 @@ namespace Rendario.Applications.Perseus.HolderManager
                 }
 
                 //get the holder offset from XML
-                XmlNode positionOffsetNode = definitionNode.SelectSingleNode("HolderOffset");
+                XmlNode positionOffsetNode = definitionNode.SelectSingleNode(DefinitionUtils.HolderOffsetNodeName);
 
                 this.HolderOffset = DefinitionUtils.ReadPosition(positionOffsetNode, "Holder offset definition error", false, new Position(new Length(0.0), new Length(0.0), new Length(0.0), new Angle(0.0), new Angle(0.0)));
 
@@ -332,11 +332,11 @@ namespace Rendario.Applications.Perseus.HolderManager
 
                 TillLaOffsetMatrix = DefinitionUtils.ReadOffsetMatrix(definitionNode, "TillLaOffset", "LA", false);
                 XtSalOffsetMatrix = DefinitionUtils.ReadOffsetMatrix(definitionNode, "XtSalOffset", "XT/SAL", false);
-                LocalOffsetMatrix = DefinitionUtils.ReadOffsetMatrix(definitionNode, "LocalOffsetMatrix", "local");
+                LocalOffsetMatrix = DefinitionUtils.ReadOffsetMatrix(definitionNode, DefinitionUtils.LocalOffsetNodeName, "local");
 
                 if (!LocalOffsetMatrix.HasValue)
                 {
-                    XmlNode localOffsetNode = definitionNode.SelectSingleNode("LocalOffset");
+                    XmlNode localOffsetNode = definitionNode.SelectSingleNode(DefinitionUtils.LocalOffsetOldNodeName);
                     if (localOffsetNode != null)
                     {
                         Rendario.Types.Length x = DefinitionUtils.ReadLength(localOffsetNode, "X", "Missing local offset X.", "Invalid local offset X value.", false);
@@ -610,7 +610,7 @@ namespace Rendario.Applications.Perseus.HolderManager
 
             if (LocalOffsetMatrix != null)
             {
-                DefinitionUtils.SaveOffsetMatrix((Matrix)LocalOffsetMatrix, "LocalOffsetMatrix", document, definitionNode);
+                DefinitionUtils.SaveOffsetMatrix((Matrix)LocalOffsetMatrix, DefinitionUtils.LocalOffsetNodeName, document, definitionNode);
             }
             if (XtSalOffsetMatrix != null)
             {
@@ -622,7 +622,7 @@ namespace Rendario.Applications.Perseus.HolderManager
             }
             if (this.XTSalAcquisitionParameters != null || this.TillLaAcquisitionParameters != null)
             {
-                XmlElement acquisitionParametersNode = document.CreateElement("AcquisitionParameters");
+                XmlElement acquisitionParametersNode = document.CreateElement(DefinitionUtils.AcquisitionParametersNodeName);
                 if (this.XTSalAcquisitionParameters != null)
                 {
                     this.XTSalAcquisitionParameters.Save(document, acquisitionParametersNode, "XTSal");
