@@ -52,7 +52,7 @@ namespace Rendario.Applications.Perseus.HolderManager
 
       internal static void SaveLength(Length length, string nodeName, XmlDocument document, XmlNode definitionNode)
       {
-         SaveText((length.ToBaseType().Meters * 1000.0).ToString(CultureInfo.InvariantCulture), nodeName, document, definitionNode);
+         SaveText((length.Meters * 1000.0).ToString(CultureInfo.InvariantCulture), nodeName, document, definitionNode);
       }
 
       internal static void SavePoint(PointLength point, string nodeName, XmlDocument document, XmlNode definitionNode)

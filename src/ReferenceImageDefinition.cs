@@ -5,7 +5,6 @@ using System.Xml;
 using System.Text;
 using System.Runtime.Serialization;
 
-using Maps.Common.Extensions;
 using Rendario.Types;
 
 
@@ -89,7 +88,7 @@ namespace Rendario.Applications.Perseus.HolderManager
          DefinitionUtils.SaveText( FilePath, "FilePath", document, nodeImageElement );
          if( Threshold != null )
             DefinitionUtils.SaveText( Threshold.Value.ToString( CultureInfo.InvariantCulture ), "Threshold", document, nodeImageElement );
-         DefinitionUtils.SaveText( Rotation.ToBaseType().Degrees.ToString( CultureInfo.InvariantCulture ), "Rotation", document, nodeImageElement );
+         DefinitionUtils.SaveText( Rotation.Degrees.ToString( CultureInfo.InvariantCulture ), "Rotation", document, nodeImageElement );
 
          definitionNode.AppendChild( nodeImageElement );
       }
